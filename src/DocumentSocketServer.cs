@@ -164,6 +164,7 @@ public class PluginRegistrator
   public PluginRegistrator(IServiceRegistry serviceRegistry)
   {
     serviceRegistry.RegisterInstance<IDocumentRetreiver>((IDocumentRetreiver) new SocketDocumentRetreiver());
+    serviceRegistry.RegisterInstance<IApplicationStatusProvider>((IApplicationStatusProvider) new ChromeApplicationStatusProvider());
   }
 }
 

@@ -19,6 +19,9 @@ public class PluginTests
   private static DocumentInfo Document(string processName) =>
     Registry.GetAll<IDocumentRetreiver>().Single().GetDocument(new ApplicationInfo { ProcessName = processName });
 
+  private static ApplicationStatus? Status(string processName) =>
+    Registry.GetAll<IApplicationStatusProvider>().Single().GetApplicationStatus(new ActiveProcess { ProcessName = processName }, IntPtr.Zero);
+
   // Sends a message as a browser extension would, then waits until the server has kept it.
   private static void Send(int port, string processName, string json)
   {
@@ -60,5 +63,16 @@ public class PluginTests
     Send(1001, "edge.exe", "{\"ProcessName\":\"edge.exe\",\"Title\":\"Second\",\"Url\":\"https://example.org/\"}");
 
     Assert.Equal("Second", Document("edge.exe").Title);
+  }
+
+  [Fact]
+  public void RegisteredProviderReportsPrivateMode()
+  {
+    Send(1000, "brave.exe", "{\"ProcessName\":\"brave.exe\",\"Url\":\"https://example.net/\",\"IsPrivate\":true}");
+    Send(1000, "vivaldi.exe", "{\"ProcessName\":\"vivaldi.exe\",\"Url\":\"https://example.net/\",\"IsPrivate\":false}");
+
+    Assert.Equal(ApplicationStatus.PrivateMode, Status("brave.exe"));
+    Assert.Equal(ApplicationStatus.Regular, Status("vivaldi.exe"));
+    Assert.Equal(ApplicationStatus.Regular, Status("opera.exe"));
   }
 }
