@@ -17,7 +17,7 @@ public class DocumentSocketServer
    public static Dictionary<string, string> _mapProcessNames = new Dictionary<string, string>()
    {
       {
-         "Code.exe", "vscode"
+         "code.exe", "vscode"
       }
    };
 

@@ -44,7 +44,7 @@ public class PluginTests
     DocumentInfo chrome = Document("chrome.exe");
     Assert.Equal(new[] { "example.com", "https://example.com/page?x=1", "Example One" }, new[] { chrome.DocumentGroupName, chrome.DocumentName, chrome.Title });
     Assert.Equal(DocumentTypes.WebSite, chrome.DocumentType);
-    Assert.Equal("main.cs - Code", Document("vscode").Title);
+    Assert.Equal("main.cs - Code", Document("Code.exe").Title);
   }
 
   [Fact]
